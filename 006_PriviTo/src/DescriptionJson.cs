@@ -1,0 +1,7 @@
+namespace PriviTo
+{
+    class DescriptionJson
+    {
+        public string Description { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace PriviTo
+{
+    class ObreNix
+    {
+        public string lastname { get; set; }
+        public string mobilephone { get; set; }
+    }
+}
