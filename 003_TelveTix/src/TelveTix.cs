@@ -16,17 +16,17 @@ namespace TelveTix
 
         public static void Log(string data, bool debug)
         {
-            string filePath = logPath + @"\TelveTix.log";
+            string filePath = Path.Combine(logPath, "TelveTix.log");
 
             // Debug entries are written only while a TelveTixDebug marker file exists in the
             // current directory.
-            if (debug && !File.Exists(Environment.CurrentDirectory + @"\TelveTixDebug")) { return; }
+            if (debug && !File.Exists(Path.Combine(Environment.CurrentDirectory, "TelveTixDebug"))) { return; }
             
             FileInfo f = new FileInfo(filePath);
             // When the log grows past 5 MB (5242880 bytes) it is moved to TelveTix2.log and a new
             // file is started.
             if (f.Exists && f.Length > 5242880) { // 5M
-                File.Move(filePath, logPath + @"\TelveTix2.log");
+                File.Move(filePath, Path.Combine(logPath, "TelveTix2.log"));
             }
             
             StreamWriter ostrm = new StreamWriter(filePath, true);
@@ -76,7 +76,7 @@ namespace TelveTix
                 os.Close();
                
                 // When no reply is wanted, the request is sent and null is returned without
-                // waiting for a response.
+                // waiting; the reply is closed when it comes, which frees the connection.
                 if (getResponse)
                 {
                     using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
@@ -96,6 +96,7 @@ namespace TelveTix
                         }
                     }  
                 }
+                httpWebRequest.BeginGetResponse(r => { try { httpWebRequest.EndGetResponse(r).Close(); } catch { } }, null);
                 return null;
             }
             catch
@@ -177,7 +178,7 @@ namespace TelveTix
             {
                 var s = System.Environment.CurrentDirectory;
                 
-                var f = LogHelper.usePath+ "\\VelraLiaAddIn.reg";
+                var f = Path.Combine(LogHelper.usePath, "VelraLiaAddIn.reg");
 
                 // Written as Unicode because the "Version 5.00" header expects UTF-16 .reg files.
                 StreamWriter ostrm = new StreamWriter(f, false, Encoding.Unicode) ;
@@ -322,9 +323,8 @@ namespace TelveTix
 
             string contactNumber = callerId.Length > minNumber ? callerId.Substring(callerId.Length - minNumber) : callerId;
 
-            // This template has a [CALLLOG] placeholder but it is not replaced, so the literal
-            // text is sent.
-            string postData = "{'client_id':'TALBEFEN','operate':'newcontact','contact_number':'[CALLERID]','call_log':'[CALLLOG]','use_path':'[USEPATH]'}".Replace("[CALLERID]", JsonEscape(contactNumber)).Replace("[USEPATH]", JsonEscape(findFolder));
+            // A new contact starts with no call log.
+            string postData = "{'client_id':'TALBEFEN','operate':'newcontact','contact_number':'[CALLERID]','call_log':'[CALLLOG]','use_path':'[USEPATH]'}".Replace("[CALLERID]", JsonEscape(contactNumber)).Replace("[CALLLOG]", "").Replace("[USEPATH]", JsonEscape(findFolder));
 
             LogHelper.Log(string.Format("{0} Notice: Create new contact {1}.", DateTime.Now.ToString(), callerId), false);
 
