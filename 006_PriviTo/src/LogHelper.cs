@@ -12,15 +12,15 @@ namespace PriviTo
         /// <param name="debug"></param>
         public static void Log(string data,bool debug)
         {
-            string logFilePath = logPath+"\\PelreNia.log";
-            if (debug && !File.Exists(Environment.CurrentDirectory + "\\PelreNiaDebug"))
+            string logFilePath = Path.Combine(logPath, "PelreNia.log");
+            if (debug && !File.Exists(Path.Combine(Environment.CurrentDirectory, "PelreNiaDebug")))
             {
                 return;
             }
             FileInfo fileInfo = new FileInfo(logFilePath);
             if (fileInfo.Exists && fileInfo.Length > 5242880)
             {
-                string backupLogFilePath = logPath + "\\PelreNia2.log";
+                string backupLogFilePath = Path.Combine(logPath, "PelreNia2.log");
                 if (File.Exists(backupLogFilePath))
                 {
                     File.Delete(backupLogFilePath);

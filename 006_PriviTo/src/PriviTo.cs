@@ -25,6 +25,9 @@ namespace PriviTo
         //store accesstoken information
         private static AuthJson authInfo = new AuthJson();
 
+        //login server, from SALESFORCE_LOGIN_URL when set
+        private static string LoginUrl => Environment.GetEnvironmentVariable("SALESFORCE_LOGIN_URL") ?? "https://login.salesforce.com";
+
         #endregion
 
         #region private functions
@@ -127,7 +130,7 @@ namespace PriviTo
         {
             try
             {
-                string refreshTokenUrl = "https://login.salesforce.com/services/oauth2/token";
+                string refreshTokenUrl = LoginUrl + "/services/oauth2/token";
                 string httpbody = string.Format("grant_type=refresh_token&client_id={0}&client_secret={1}&refresh_token={2}", clientId, clientSecret, authInfo.refresh_token);
                 LogHelper.Log(string.Format("{0} Notice: refresh AcccessToken request. ", DateTime.Now.ToString()),false);
                 string refreshResponse = MyWebService.HttpPost(refreshTokenUrl, httpbody);
@@ -253,7 +256,7 @@ namespace PriviTo
                     return false;
                 }
                 DESKey = clientSecret.Substring(0, 8);
-                string baseUri = "https://login.salesforce.com/services/oauth2/authorize";
+                string baseUri = LoginUrl + "/services/oauth2/authorize";
                 string uri = string.Format("{0}?response_type=code&client_id={1}&redirect_uri={2}", baseUri, clientId, redirectUri);
                 LogHelper.Log(string.Format("{0} Getcode success.", DateTime.Now.ToString()), false);
                 LaunchUrl(uri, myBrowserPath);
@@ -318,7 +321,7 @@ namespace PriviTo
                 }
             }
             string retrurnVal = "";
-            string url = "https://login.salesforce.com/services/oauth2/token";
+            string url = LoginUrl + "/services/oauth2/token";
             try
             {
                 string code = input[0].ToString(); 
