@@ -348,8 +348,9 @@ namespace TelveTix
             DateTime? end = convertToDateTime(input[5].ToString());
             // If either timestamp fails to parse, both fall back to now, so the logged duration is
             // zero rather than mixing a parsed time with the clock.
-            DateTime callStart = (!start.HasValue || !end.HasValue) ? DateTime.Now : start.Value;
-            DateTime callEnd = (!start.HasValue || !end.HasValue) ? DateTime.Now : end.Value;
+            DateTime now = DateTime.Now;
+            DateTime callStart = (!start.HasValue || !end.HasValue) ? now : start.Value;
+            DateTime callEnd = (!start.HasValue || !end.HasValue) ? now : end.Value;
 
             string findFolder = input[6].ToString();
 

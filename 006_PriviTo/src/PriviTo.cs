@@ -455,8 +455,9 @@ namespace PriviTo
                 string call_state = input[3].ToString();
                 DateTime? call_start = convertToDateTime(input[4].ToString());
                 DateTime? call_end = convertToDateTime(input[5].ToString()); 
-                DateTime myCall_start = (call_start == null || call_end == null) ? DateTime.Now : (DateTime)call_start;
-                DateTime myCall_end = (call_start == null || call_end == null) ? DateTime.Now : (DateTime)call_end;
+                DateTime now = DateTime.Now;
+                DateTime myCall_start = (call_start == null || call_end == null) ? now : (DateTime)call_start;
+                DateTime myCall_end = (call_start == null || call_end == null) ? now : (DateTime)call_end;
                 //Check length number;
                 string contactNumber = fromNumber.Length > contactNumberLen ? fromNumber.Substring(fromNumber.Length - contactNumberLen) : fromNumber; 
                 string refreshToken = input[6].ToString();
