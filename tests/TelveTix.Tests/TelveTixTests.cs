@@ -1,47 +1,12 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
 // The Outlook add-in replacement, run for the tests on the address TelveTix names.
-public sealed class AddIn : IDisposable
+public sealed class AddIn : StubProcess
 {
-    readonly StringBuilder output = new StringBuilder();
-    readonly Process process;
-
-    public AddIn()
-    {
-        process = Process.Start(new ProcessStartInfo("mono", "OutlookAddIn.exe Contacts Suppliers")
-        {
-            UseShellExecute = false,
-            RedirectStandardOutput = true,
-            WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
-        });
-        process.OutputDataReceived += (sender, line) => { lock (output) output.AppendLine(line.Data); };
-        process.BeginOutputReadLine();
-        WaitFor("folders: Contacts, Suppliers");
-    }
-
-    // Waits up to five seconds for the add-in to print the text, and fails without it.
-    public void WaitFor(string text)
-    {
-        var clock = Stopwatch.StartNew();
-        while (true)
-        {
-            lock (output) if (output.ToString().Contains(text)) return;
-            Assert.True(clock.Elapsed.TotalSeconds < 5, "the add-in did not print: " + text + "\n" + output);
-            Thread.Sleep(50);
-        }
-    }
-
-    public void Dispose()
-    {
-        process.Kill();
-    }
+    public AddIn() : base("OutlookAddIn.exe", "Contacts Suppliers", "folders: Contacts, Suppliers") { }
 }
 
 public class TelveTixTests : IClassFixture<AddIn>
