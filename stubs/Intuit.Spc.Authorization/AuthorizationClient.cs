@@ -30,12 +30,7 @@ namespace Intuit.Spc.Authorization
 
     public class IntuitAppGroup
     {
-        public IntuitAppGroup(string name)
-        {
-            Name = name;
-        }
-
-        public string Name { get; private set; }
+        public IntuitAppGroup(string name) { }
     }
 
     public class CheckAuthorizationResult

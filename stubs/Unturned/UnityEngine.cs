@@ -58,12 +58,7 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
 
-        public string name;
-
-        public GameObject(string name)
-        {
-            this.name = name;
-        }
+        public GameObject(string name) { }
 
         public T AddComponent<T>() where T : Component, new()
         {
