@@ -63,10 +63,9 @@ namespace AuthClientElectron
             try
             {
                 string baseLoginUrl = (string)payload.baseLoginUrl;
-                // This value is parsed, so a malformed baseLoginUrl still throws, but the sign-in
-                // request below never uses it.
+                // A malformed baseLoginUrl throws here, and the caller gets an empty string.
                 Uri signInPageBaseUrl = new Uri(baseLoginUrl);
-                Uri loginUrl = await authClient.CreateWebSignInRequestAsync(true, null);
+                Uri loginUrl = await authClient.CreateWebSignInRequestAsync(true, signInPageBaseUrl);
                 if(loginUrl != null)
                 {
                     _loginUrl = loginUrl.ToString();

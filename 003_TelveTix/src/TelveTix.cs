@@ -23,9 +23,10 @@ namespace TelveTix
             if (debug && !File.Exists(Path.Combine(Environment.CurrentDirectory, "TelveTixDebug"))) { return; }
             
             FileInfo f = new FileInfo(filePath);
-            // When the log grows past 5 MB (5242880 bytes) it is moved to TelveTix2.log and a new
-            // file is started.
+            // When the log grows past 5 MB (5242880 bytes) it is moved to TelveTix2.log, in place of
+            // the one moved there before, and a new file is started.
             if (f.Exists && f.Length > 5242880) { // 5M
+                File.Delete(Path.Combine(logPath, "TelveTix2.log"));
                 File.Move(filePath, Path.Combine(logPath, "TelveTix2.log"));
             }
             
@@ -99,8 +100,9 @@ namespace TelveTix
                 httpWebRequest.BeginGetResponse(r => { try { httpWebRequest.EndGetResponse(r).Close(); } catch { } }, null);
                 return null;
             }
-            catch
+            catch (Exception err)
             {
+                LogHelper.Log(string.Format("{0} Error: SendRequest an exception occurs. Reason: {1}", DateTime.Now.ToString(), err.Message), false);
                 return null;
             }
         }
@@ -283,8 +285,8 @@ namespace TelveTix
         }
         public async Task<object> ShowContact(object[] input)
         {
-            HttpClient YsClient = new HttpClient();
-            await YsClient.GetStringAsync("http://127.0.0.1:2345/talbefen/plugin");
+            using (HttpClient YsClient = new HttpClient())
+                await YsClient.GetStringAsync("http://127.0.0.1:2345/talbefen/plugin");
 
             string callerId = input[0].ToString();
             // int.Parse throws on a non-numeric input[1]; nothing here catches it.
@@ -314,8 +316,8 @@ namespace TelveTix
         }
         public async Task<object> CreateContact(object[] input)
         {
-            HttpClient YsClient = new HttpClient();
-            await YsClient.GetStringAsync("http://127.0.0.1:2345/talbefen/plugin");
+            using (HttpClient YsClient = new HttpClient())
+                await YsClient.GetStringAsync("http://127.0.0.1:2345/talbefen/plugin");
 
             string callerId = input[0].ToString();
             int minNumber = int.Parse(input[1].ToString());
@@ -334,8 +336,8 @@ namespace TelveTix
         }
         public async Task<object> StoreCallInformation(object[] input)
         {
-            HttpClient YsClient =  new HttpClient();
-            await YsClient.GetStringAsync("http://127.0.0.1:2345/talbefen/plugin");
+            using (HttpClient YsClient =  new HttpClient())
+                await YsClient.GetStringAsync("http://127.0.0.1:2345/talbefen/plugin");
 
             string callerId = input[0].ToString();
             int minNumber = int.Parse(input[1].ToString());

@@ -412,11 +412,11 @@ namespace dalronix
                     {
                         writer.Write((byte)0x30);// // SEQUENCE
 
-                        writer.Write((byte)12);  // Length
+                        writer.Write((byte)0x20);  // Length
                         writer.Write((byte)0x30);  // SEQUENCE
-                        writer.Write((byte)8);   // length
+                        writer.Write((byte)0x0c);   // length
                         writer.Write((byte)6);   // OBJECT IDENTIFIER -> messageDigest
-                        writer.Write((byte)5);
+                        writer.Write((byte)8);
                         writer.Write(new byte[] { 0x2a, 0x86, 0x48, 0x86, 0xf7, 0x0d, 0x02, 0x05 });  // messageDigest
 
                         writer.Write((byte)0x05);  // NULL

@@ -41,11 +41,18 @@ namespace WindowsApi
                     // encoding.
                     var entity = MimeEntity.Load(stream);
                     var signer = MailboxAddress.Parse((string)input.sender);
-                    var multipart = MultipartSigned.Create(ctx, signer, DigestAlgorithm.Sha256, entity);
 
-                    // Only the second part, the detached signature, is returned; the caller keeps
-                    // the original content as the first part.
-                    multipart[1].WriteTo(signed);
+                    // Only the detached signature is returned; the caller keeps the original
+                    // content as the first part, so the entity is signed as it is, with CRLF line
+                    // ends and without re-encoding its content.
+                    var options = FormatOptions.Default.Clone();
+                    options.NewLineFormat = NewLineFormat.Dos;
+                    using (var content = new MemoryStream())
+                    {
+                        entity.WriteTo(options, content);
+                        content.Position = 0;
+                        ctx.Sign(signer, DigestAlgorithm.Sha256, content).WriteTo(signed);
+                    }
                     return Encoding.UTF8.GetString(signed.ToArray());
                 }
             }

@@ -73,7 +73,7 @@ namespace PriviTo
                     return recordID + "&" + description;
                 }
             }
-            catch (WebException err)
+            catch (Exception err)
             {
                 LogHelper.Log(string.Format("{0} Error: Find contact [{1}] an exception occurs. Reason: {2}", DateTime.Now.ToString(), contactNumber, err.Message), false);
             } 
@@ -203,8 +203,7 @@ namespace PriviTo
 
                     description.Description = newCallInfo + oldDescription;
                     var httpbody = JsonConvert.SerializeObject(description);
-                    MyWebService.HttpPost(storeUrl, httpbody, authInfo.access_token);
-                    return true;
+                    return MyWebService.HttpPost(storeUrl, httpbody, authInfo.access_token) != MyWebService.expirecode;
                 }
                 catch (Exception err)
                 {

@@ -57,7 +57,7 @@ namespace PriviTo
             }
             catch (WebException err)
             {
-                string sCode = err.Message.Substring(err.Message.IndexOf("(") + 1, 3);
+                string sCode = err.Response is HttpWebResponse errResponse ? ((int)errResponse.StatusCode).ToString() : "";
                 LogHelper.Log(string.Format("{0} Error: An exception occurred when GET. Reason: {1} statuscode:{2}", DateTime.Now.ToString(), err.Message,sCode), false);
                 return "";
             }
@@ -122,7 +122,7 @@ namespace PriviTo
             }
             catch (WebException err)
             {
-                string sCode = err.Message.Substring(err.Message.IndexOf("(") + 1, 3);
+                string sCode = err.Response is HttpWebResponse errResponse ? ((int)errResponse.StatusCode).ToString() : "";
                 LogHelper.Log(string.Format("{0} Error: An exception occurred when POST. Reason: {1}, statuscode: {2}", DateTime.Now.ToString(), err.Message, sCode), false);
                 if (sCode == expirecode)
                 {

@@ -140,8 +140,8 @@ namespace PriviTo
                     RefreshTokenJson refreshTokenJson = JsonConvert.DeserializeObject<RefreshTokenJson>(refreshResponse);
                     authInfo.access_token = refreshTokenJson .access_token;
                     authInfo.instance_url = refreshTokenJson.instance_url;
+                    return true;
                 }
-                return true;
             }
             catch (Exception err)
             {

@@ -36,9 +36,9 @@ public class StartupTests
     }
 
     [Fact]
-    public void LoginUrlNamesTheOfferingAndAMalformedBaseGivesNone()
+    public void LoginUrlIsTheGivenPageForTheOfferingAndAMalformedBaseGivesNone()
     {
-        Assert.Contains("offering_id=Offering.Test", (string)Call(startup.GetLoginUrlAsync(Payload("baseLoginUrl", "https://signin.example/login"))));
+        Assert.Equal("https://signin.example/login?offering_id=Offering.Test", Call(startup.GetLoginUrlAsync(Payload("baseLoginUrl", "https://signin.example/login"))));
         Assert.Equal("", Call(startup.GetLoginUrlAsync(Payload("baseLoginUrl", "not a url"))));
     }
 

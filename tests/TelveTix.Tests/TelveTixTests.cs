@@ -41,14 +41,17 @@ public class TelveTixTests : IClassFixture<AddIn>
     }
 
     [Fact]
-    public void SetLogPathSendsLaterLinesToThatFoldersLog()
+    public void SetLogPathSendsLaterLinesToThatFoldersLogAndAFullLogReplacesTheRotatedOne()
     {
         var folder = NewFolder();
+        File.WriteAllText(Path.Combine(folder, "TelveTix.log"), new string('x', 5242881));
+        File.WriteAllText(Path.Combine(folder, "TelveTix2.log"), "rotated before");
         Call(telveTix.SetLogPath(folder));
         Call(telveTix.GetFolders(null));
         var log = File.ReadAllText(Path.Combine(folder, "TelveTix.log"));
         Assert.Contains("Set plugin log path " + folder, log);
         Assert.Contains("Notice: Get folders.", log);
+        Assert.Equal(5242881, new FileInfo(Path.Combine(folder, "TelveTix2.log")).Length);
     }
 
     [Fact]

@@ -61,16 +61,19 @@ public class LocalMethodsTests : IClassFixture<MailboxCertificates>
     }
 
     [Fact]
-    public void SignGivesADetachedSignatureOfTheEntity()
+    public void SignGivesADetachedSignatureOfTheEntityAsItIs()
     {
-        var part = (string)Call(methods.Sign(Payload("entity", Entity)));
-        var signature = (MimeKit.Cryptography.ApplicationPkcs7Signature)MimeEntity.Load(new MemoryStream(Encoding.UTF8.GetBytes(part)));
-        using var der = new MemoryStream();
-        signature.Content.DecodeTo(der);
-        var cms = new SignedCms(new ContentInfo(Encoding.UTF8.GetBytes(Entity)), true);
-        cms.Decode(der.ToArray());
-        cms.CheckSignature(true);
-        Assert.Equal(certificates.Ana.Thumbprint, cms.SignerInfos[0].Certificate.Thumbprint);
+        foreach (var entity in new[] { Entity, "Content-Type: text/plain; charset=utf-8\r\n\r\nOlá Bob\r\n" })
+        {
+            var part = (string)Call(methods.Sign(Payload("entity", entity)));
+            var signature = (MimeKit.Cryptography.ApplicationPkcs7Signature)MimeEntity.Load(new MemoryStream(Encoding.UTF8.GetBytes(part)));
+            using var der = new MemoryStream();
+            signature.Content.DecodeTo(der);
+            var cms = new SignedCms(new ContentInfo(Encoding.UTF8.GetBytes(entity)), true);
+            cms.Decode(der.ToArray());
+            cms.CheckSignature(true);
+            Assert.Equal(certificates.Ana.Thumbprint, cms.SignerInfos[0].Certificate.Thumbprint);
+        }
     }
 
     [Fact]
