@@ -178,7 +178,7 @@ namespace TelveTix
         {
             try
             {
-                var s = System.Environment.CurrentDirectory;
+                var currentDirectory = Environment.CurrentDirectory;
                 
                 var f = Path.Combine(LogHelper.usePath, "VelraLiaAddIn.reg");
 
@@ -193,7 +193,7 @@ namespace TelveTix
                 
                 // Backslashes are doubled because .reg string values treat a backslash as an
                 // escape. The manifest path is built from the current directory, not from usePath.
-                ostrm.Write("\"Manifest\"=\"" + s.Replace("\\", "\\\\") + "\\\\resources\\\\dll\\\\win32\\\\outlook\\\\VelraLiaAddIn.vsto|vstolocal\"\r\n");
+                ostrm.Write("\"Manifest\"=\"" + currentDirectory.Replace("\\", "\\\\") + "\\\\resources\\\\dll\\\\win32\\\\outlook\\\\VelraLiaAddIn.vsto|vstolocal\"\r\n");
                 
                 ostrm.Write("\"LoadBehavior\"=dword:00000003\r\n");
                 ostrm.Flush();
@@ -285,8 +285,8 @@ namespace TelveTix
         }
         public async Task<object> ShowContact(object[] input)
         {
-            using (HttpClient YsClient = new HttpClient())
-                await YsClient.GetStringAsync("http://127.0.0.1:2345/talbefen/plugin");
+            using (HttpClient client = new HttpClient())
+                await client.GetStringAsync("http://127.0.0.1:2345/talbefen/plugin");
 
             string callerId = input[0].ToString();
             // int.Parse throws on a non-numeric input[1]; nothing here catches it.
@@ -316,8 +316,8 @@ namespace TelveTix
         }
         public async Task<object> CreateContact(object[] input)
         {
-            using (HttpClient YsClient = new HttpClient())
-                await YsClient.GetStringAsync("http://127.0.0.1:2345/talbefen/plugin");
+            using (HttpClient client = new HttpClient())
+                await client.GetStringAsync("http://127.0.0.1:2345/talbefen/plugin");
 
             string callerId = input[0].ToString();
             int minNumber = int.Parse(input[1].ToString());
@@ -336,8 +336,8 @@ namespace TelveTix
         }
         public async Task<object> StoreCallInformation(object[] input)
         {
-            using (HttpClient YsClient =  new HttpClient())
-                await YsClient.GetStringAsync("http://127.0.0.1:2345/talbefen/plugin");
+            using (HttpClient client =  new HttpClient())
+                await client.GetStringAsync("http://127.0.0.1:2345/talbefen/plugin");
 
             string callerId = input[0].ToString();
             int minNumber = int.Parse(input[1].ToString());

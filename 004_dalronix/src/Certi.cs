@@ -119,7 +119,7 @@ namespace dalronix
                 }
                 
 
-                byte[] signed = SignHasASN1MD5(innerMessage, pin, x509Certificate2);
+                byte[] signed = SignHashASN1MD5(innerMessage, pin, x509Certificate2);
                 if (signed.Length > 3)
                 {
                     try
@@ -320,7 +320,7 @@ namespace dalronix
             return bytes;
         }
 
-        private static byte[] SignHasASN1MD5(string data, string pin, X509Certificate2 certificate)
+        private static byte[] SignHashASN1MD5(string data, string pin, X509Certificate2 certificate)
         {
 
 
@@ -368,11 +368,11 @@ namespace dalronix
                         // MD5 -> 30 20 30 0c 06 08 2a 86 48 86 f7 0d 02 05 05 00 04 10 
 
                         byte[] oid = { 0x30, 0x20, 0x30, 0x0c, 0x06, 0x08, 0x2a, 0x86, 0x48, 0x86, 0xf7, 0x0d, 0x02, 0x05, 0x05, 0x00, 0x04, 0x10 };
-                        byte[] dataToSign2 = new byte[oid.Length + dataToSign.Length];
-                        Buffer.BlockCopy(oid, 0, dataToSign2, 0, oid.Length);
-                        Buffer.BlockCopy(dataToSign, 0, dataToSign2, oid.Length, dataToSign.Length);
+                        byte[] digestInfo = new byte[oid.Length + dataToSign.Length];
+                        Buffer.BlockCopy(oid, 0, digestInfo, 0, oid.Length);
+                        Buffer.BlockCopy(dataToSign, 0, digestInfo, oid.Length, dataToSign.Length);
 
-                        byte[] signature = NCryptInterop.SignHashRaw(cngKey, dataToSign2, rsa.KeySize);
+                        byte[] signature = NCryptInterop.SignHashRaw(cngKey, digestInfo, rsa.KeySize);
                         return signature;
                     }
                     catch (Exception e)
@@ -490,8 +490,8 @@ namespace dalronix
                     Console.WriteLine("Não é uma RSACng");
                     try
                     {                        
-                        byte[] signedHashSharedRsa = rsa.SignData(dataToSign, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                        return signedHashSharedRsa;
+                        byte[] signedHash = rsa.SignData(dataToSign, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                        return signedHash;
                     }
                     catch (Exception ex)
                     {

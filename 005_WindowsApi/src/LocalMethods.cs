@@ -64,8 +64,8 @@ namespace WindowsApi
             {
                 // The sender is parsed as a single mailbox; text that does not parse as one
                 // throws.
-                var signer = MailboxAddress.Parse((string)input.sender);
-                return ctx.CanEncrypt(signer);
+                var mailbox = MailboxAddress.Parse((string)input.sender);
+                return ctx.CanEncrypt(mailbox);
             }
         }
 
@@ -82,8 +82,8 @@ namespace WindowsApi
         {
             using (var ctx = new MyWindowsSecureMimeContext())
             {
-                var signer = MailboxAddress.Parse((string)input.sender);
-                return ctx.GetEncryptionCertificate(signer);
+                var mailbox = MailboxAddress.Parse((string)input.sender);
+                return ctx.GetEncryptionCertificate(mailbox);
             }
         }
     }

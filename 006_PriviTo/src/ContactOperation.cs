@@ -26,14 +26,14 @@ namespace PriviTo
         /// <returns></returns>
         public string GetVersion()
         {
-            string getVersion = "";
+            string response = "";
             try
             {
                 string tokenUrl = authInfo.instance_url + "/services/data";
-                getVersion = MyWebService.HttpGet(tokenUrl);
-                if (!string.IsNullOrEmpty(getVersion))
+                response = MyWebService.HttpGet(tokenUrl);
+                if (!string.IsNullOrEmpty(response))
                 {
-                    var jarray = JsonConvert.DeserializeObject(getVersion) as JArray;
+                    var jarray = JsonConvert.DeserializeObject(response) as JArray;
                     int last = jarray.Count-1;
                     version = jarray[last]["version"].ToString();
                 }
@@ -89,7 +89,7 @@ namespace PriviTo
             try
             {
                 string postContactUrl = authInfo.instance_url + "/services/data/v[version]/sobjects/contact/".Replace("[version]", version); ;
-                string httpbody = JsonConvert.SerializeObject(new ObreNix
+                string httpbody = JsonConvert.SerializeObject(new ContactJson
                 {
                     lastname = "Edit Last Name",
                     mobilephone = string.Format("{0}", contactNumber)

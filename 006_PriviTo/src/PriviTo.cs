@@ -126,7 +126,7 @@ namespace PriviTo
         /// Request  refresh acccesstoken api.
         /// </summary>
         /// <returns></returns>
-        private bool RefreshAcccessToken()
+        private bool RefreshAccessToken()
         {
             try
             {
@@ -157,13 +157,13 @@ namespace PriviTo
         /// <returns></returns>
         private string GetToken(string url,string code)
         {
-            string find = "";
+            string accessToken = "";
             string httpbody = string.Format("grant_type=authorization_code&code={0}&client_id={1}&client_secret={2}&redirect_uri={3}", code, clientId, clientSecret, redirectUri);
             string response = MyWebService.HttpPost(url, httpbody);
 
             if (string.IsNullOrEmpty(response))
             {
-                return find;
+                return accessToken;
             }
             else if (response == MyWebService.expirecode)
             {
@@ -182,7 +182,7 @@ namespace PriviTo
                         LogHelper.Log(string.Format("{0} Notice: get version [V{1}]. ", DateTime.Now.ToString(), ContactOperation.version), false);
                         if (!string.IsNullOrEmpty(ContactOperation.version))
                         {
-                            find = authInfo.access_token;
+                            accessToken = authInfo.access_token;
                         }
                     }
                     else
@@ -197,10 +197,10 @@ namespace PriviTo
             }
             catch (Exception err)
             {
-                find = "";
+                accessToken = "";
                 LogHelper.Log(string.Format("{0} Error: An exception occurs when GetToken. Reason: {1}", DateTime.Now.ToString(), err.Message), false);
             }
-            return find; 
+            return accessToken; 
         }
 
         #endregion
@@ -320,7 +320,7 @@ namespace PriviTo
                     return errorParams;
                 }
             }
-            string retrurnVal = "";
+            string returnVal = "";
             string url = LoginUrl + "/services/oauth2/token";
             try
             {
@@ -332,7 +332,7 @@ namespace PriviTo
                 }
                 if (!string.IsNullOrEmpty(getTokenResult))
                 {
-                    retrurnVal = DESEncrypt(authInfo.refresh_token);
+                    returnVal = DESEncrypt(authInfo.refresh_token);
                     LogHelper.Log(string.Format("{0} Notice: AccessToken success. ", DateTime.Now.ToString()),false);
                 }
             }
@@ -341,7 +341,7 @@ namespace PriviTo
                 LogHelper.Log(string.Format("{0} Error: An exception occurs when AccessToken. Reason: {1}", DateTime.Now.ToString(), err.Message),false);
                 return "";
             }
-            return retrurnVal;
+            return returnVal;
         }
         /// <summary>
         /// Clear authorization info, receive no params;
@@ -402,7 +402,7 @@ namespace PriviTo
                 string contactNumber = fromNumber.Length > contactNumberLen ? fromNumber.Substring(fromNumber.Length - contactNumberLen) : fromNumber; 
 
                 //get new access_token
-                RefreshAcccessToken();
+                RefreshAccessToken();
 
                 ContactOperation operate = new ContactOperation(authInfo);
                 if(operate!=null)
@@ -475,7 +475,7 @@ namespace PriviTo
                     authInfo.refresh_token = DESDecrypt(refreshToken);
                 }
 
-                RefreshAcccessToken();
+                RefreshAccessToken();
 
                 ContactOperation operate = new ContactOperation(authInfo);
                 if(operate!=null)

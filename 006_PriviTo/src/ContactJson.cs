@@ -1,6 +1,6 @@
 namespace PriviTo
 {
-    class ObreNix
+    class ContactJson
     {
         public string lastname { get; set; }
         public string mobilephone { get; set; }
