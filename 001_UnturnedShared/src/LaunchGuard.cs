@@ -55,9 +55,9 @@ namespace UnturnedShared
         private static readonly string Token =
             "AlvoDor.Unturned.ServerGuard." + Guid.NewGuid().ToString("N");
         private static readonly FieldInfo VacActive =
-            typeof(Provider).GetField("isVacActive", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+            typeof(Provider).GetField("isVacActive", AnyStatic);
         private static readonly FieldInfo BattlEyeActive =
-            typeof(Provider).GetField("isThirdpartyAntiCheatActive", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+            typeof(Provider).GetField("isThirdpartyAntiCheatActive", AnyStatic);
         private const BindingFlags AnyStatic = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
         private static GameObject watchdog;

@@ -62,7 +62,7 @@ namespace TelveTix
             {
                 var httpWebRequest = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:2345/talbefen/plugin/");
                 
-                httpWebRequest.Method = "POST"; ;
+                httpWebRequest.Method = "POST";
                 httpWebRequest.ContentType = "application/json";
 
                 // Encoding.Default is the system ANSI code page, and the reply is read with the
@@ -88,12 +88,9 @@ namespace TelveTix
                             return null;
                         }
 
-                        using (HttpWebResponse httpWebResponse2 = (HttpWebResponse)httpWebRequest.GetResponse())
+                        using (StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.Default))
                         {
-                            using (StreamReader streamReader = new StreamReader(httpWebResponse2.GetResponseStream(), Encoding.Default))
-                            {
-                                return streamReader.ReadToEnd();
-                            }
+                            return streamReader.ReadToEnd();
                         }
                     }  
                 }
@@ -219,7 +216,7 @@ namespace TelveTix
             string path = input.ToString();
             LogHelper.SetLogPath(path);
             LogHelper.Log(string.Format("{0} Debug: Set plugin log path {1} .", DateTime.Now.ToString(), path), false);
-            File.WriteAllText("c:\\Windows\\Temp\\Addin.txt", string.Format("{0}", path));
+            File.WriteAllText("c:\\Windows\\Temp\\Addin.txt", path);
 
             return null;
         }

@@ -410,7 +410,7 @@ namespace dalronix
                 {
                     using (BinaryWriter writer = new BinaryWriter(stream))
                     {
-                        writer.Write((byte)0x30);// // SEQUENCE
+                        writer.Write((byte)0x30);  // SEQUENCE
 
                         writer.Write((byte)0x20);  // Length
                         writer.Write((byte)0x30);  // SEQUENCE
@@ -522,8 +522,8 @@ namespace dalronix
            
             */
             byte[] prefix = new byte[4];
-            prefix[0] = (byte)0x30;
-            prefix[1] = (byte)0x82;
+            prefix[0] = 0x30;
+            prefix[1] = 0x82;
             prefix[2] = (byte)(chainBytesArray.Length >> 8);
             prefix[3] = (byte)(chainBytesArray.Length & 0xFF);
 
@@ -531,7 +531,7 @@ namespace dalronix
             Buffer.BlockCopy(prefix, 0, prefixedChainBytes, 0, prefix.Length);
             Buffer.BlockCopy(chainBytesArray, 0, prefixedChainBytes, prefix.Length, chainBytesArray.Length);
 
-            return Convert.ToBase64String(prefixedChainBytes.ToArray());
+            return Convert.ToBase64String(prefixedChainBytes);
     }
 
         private static string GetValueFromSubject(string subject, string key)

@@ -33,8 +33,7 @@ namespace WindowsApi
         {
             using (var ctx = new MyWindowsSecureMimeContext())
             {
-                var utf8 = Encoding.UTF8;
-                using (var stream = new MemoryStream(utf8.GetBytes((string)input.entity)))
+                using (var stream = new MemoryStream(Encoding.UTF8.GetBytes((string)input.entity)))
                 using (var signed = new MemoryStream())
                 {
                     // The text is parsed as a complete MIME entity, headers included, after UTF-8

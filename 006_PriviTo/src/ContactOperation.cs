@@ -88,11 +88,11 @@ namespace PriviTo
         {
             try
             {
-                string postContactUrl = authInfo.instance_url + "/services/data/v[version]/sobjects/contact/".Replace("[version]", version); ;
+                string postContactUrl = authInfo.instance_url + "/services/data/v[version]/sobjects/contact/".Replace("[version]", version);
                 string httpbody = JsonConvert.SerializeObject(new ContactJson
                 {
                     lastname = "Edit Last Name",
-                    mobilephone = string.Format("{0}", contactNumber)
+                    mobilephone = contactNumber
                 });
                 string response = MyWebService.HttpPost(postContactUrl, httpbody, authInfo.access_token);
                 LogHelper.Log(string.Format("{0} Notice: Create new contact httpreponse: {1} .", DateTime.Now.ToString(), response), false);

@@ -105,8 +105,8 @@ namespace PriviTo
                 LogHelper.Log(string.Format("{0} Post Request Url: {1}. ", DateTime.Now.ToString(), url), false);
                 LogHelper.Log(string.Format("{0} Post Request Body length: {1}. ", DateTime.Now.ToString(), (httpbody ?? string.Empty).Length),false);
 
-                byte[] data = (byte[])System.Text.Encoding.UTF8.GetBytes(httpbody);
-                req.ContentLength = System.Text.Encoding.UTF8.GetBytes(httpbody).Length;
+                byte[] data = Encoding.UTF8.GetBytes(httpbody);
+                req.ContentLength = data.Length;
                 using (Stream stream = req.GetRequestStream())
                 {
                     stream.Write(data, 0, data.Length);

@@ -80,7 +80,7 @@ namespace PriviTo
             {
                 _deskey = DESKey;
             }
-            byte[] keys = System.Text.Encoding.UTF8.GetBytes(_deskey);
+            byte[] keys = Encoding.UTF8.GetBytes(_deskey);
             byte[] texts = Encoding.UTF8.GetBytes(value);
             var encryptProvider = new DESCryptoServiceProvider()
             {
@@ -89,7 +89,7 @@ namespace PriviTo
                 Padding = PaddingMode.PKCS7
             };
             var encrypted = encryptProvider.CreateEncryptor().TransformFinalBlock(texts, 0, texts.Length);
-            return Convert.ToBase64String(encrypted, 0, encrypted.Length);
+            return Convert.ToBase64String(encrypted);
         }
         /// <summary>
         /// Decrpt with key(ECB mode, Pkcs7 padding).
@@ -106,7 +106,7 @@ namespace PriviTo
                     _deskey = DESKey;
                 }
                 byte[] keys = Encoding.UTF8.GetBytes(_deskey);
-                byte[] texts = Convert.FromBase64String(value.ToString());
+                byte[] texts = Convert.FromBase64String(value);
                 var encryptProvider = new DESCryptoServiceProvider()
                 {
                     Key = keys,
@@ -384,7 +384,7 @@ namespace PriviTo
             {
                 string fromNumber = input[0].ToString();
                 int contactNumberLen = int.Parse(input[1].ToString());
-                bool createContactWhenNotFind = int.Parse(input[2].ToString())>0?true:false;
+                bool createContactWhenNotFind = int.Parse(input[2].ToString()) > 0;
                 string browserPath = input[3].ToString();
 
                 string refreshToken = input[4].ToString();
