@@ -1,4 +1,4 @@
-// Does the game launcher's part for 001: loads the mod, then lets the player join each server
+// Does the game launcher's part for UnturnedShared: loads the mod, then lets the player join each server
 // named on the command line as NAME=none|vac|battleye|both.
 using System;
 using System.Diagnostics;
